@@ -1,0 +1,10 @@
+namespace Install.Bootstrapper
+{
+	public enum Phase
+	{
+		None,
+		Detect,
+		Plan,
+		Apply
+	}
+}

@@ -1,0 +1,9 @@
+namespace Garvanex.Infrastructure.Setup
+{
+	public enum Platform
+	{
+		Neutral,
+		x86,
+		x64
+	}
+}

@@ -1,0 +1,4 @@
+using Install.VCAPackage;
+using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
+
+[assembly: BootstrapperApplication(typeof(VCABootstrapperApplication))]
