@@ -124,12 +124,12 @@ namespace Install.VCAPackage
 					int rowStructSize = Marshal.SizeOf(typeof(MIB_TCPROW_OWNER_PID));
 					table = new MIB_TCPROW_OWNER_PID[tab.dwNumEntries];
 					// Skips the 4-byte dwNumEntries to reach the first row.
-					IntPtr rowPtr = (IntPtr)((long)tcpTablePtr + 4);
+					IntPtr rowPtr = tcpTablePtr + 4;
 					for (int i = 0; i < tab.dwNumEntries; i++)
 					{
 						MIB_TCPROW_OWNER_PID tcpRow = (MIB_TCPROW_OWNER_PID)Marshal.PtrToStructure(rowPtr, typeof(MIB_TCPROW_OWNER_PID));
 						table[i] = tcpRow;
-						rowPtr = (IntPtr)((long)rowPtr + rowStructSize);
+						rowPtr += rowStructSize;
 					}
 				}
 			}
