@@ -110,12 +110,12 @@ namespace Install.VCAPackage
 			int buffSize = 0;
 
 			// how much memory do we need?
-			uint ret = GetExtendedTcpTable(IntPtr.Zero, ref buffSize, true, 2/*IPv4*/, TCP_TABLE_CLASS.TCP_TABLE_OWNER_PID_ALL);
+			GetExtendedTcpTable(IntPtr.Zero, ref buffSize, true, 2/*IPv4*/, TCP_TABLE_CLASS.TCP_TABLE_OWNER_PID_ALL);
 
 			IntPtr tcpTablePtr = Marshal.AllocHGlobal(buffSize);
 			try
 			{
-				ret = GetExtendedTcpTable(tcpTablePtr, ref buffSize, true, 2/*IPv4*/, TCP_TABLE_CLASS.TCP_TABLE_OWNER_PID_ALL);
+				uint ret = GetExtendedTcpTable(tcpTablePtr, ref buffSize, true, 2/*IPv4*/, TCP_TABLE_CLASS.TCP_TABLE_OWNER_PID_ALL);
 				// A nonzero return, for example when the table grew between the two calls, leaves
 				// table null, and the port is then reported free.
 				if (ret == 0)
@@ -127,8 +127,7 @@ namespace Install.VCAPackage
 					IntPtr rowPtr = tcpTablePtr + 4;
 					for (int i = 0; i < tab.dwNumEntries; i++)
 					{
-						MIB_TCPROW_OWNER_PID tcpRow = (MIB_TCPROW_OWNER_PID)Marshal.PtrToStructure(rowPtr, typeof(MIB_TCPROW_OWNER_PID));
-						table[i] = tcpRow;
+						table[i] = (MIB_TCPROW_OWNER_PID)Marshal.PtrToStructure(rowPtr, typeof(MIB_TCPROW_OWNER_PID));
 						rowPtr += rowStructSize;
 					}
 				}
