@@ -1,5 +1,6 @@
 using System;
 using System.Net;
+using System.Net.Sockets;
 using System.Runtime.InteropServices;
 
 namespace Install.VCAPackage
@@ -110,12 +111,12 @@ namespace Install.VCAPackage
 			int buffSize = 0;
 
 			// how much memory do we need?
-			GetExtendedTcpTable(IntPtr.Zero, ref buffSize, true, 2/*IPv4*/, TCP_TABLE_CLASS.TCP_TABLE_OWNER_PID_ALL);
+			GetExtendedTcpTable(IntPtr.Zero, ref buffSize, true, (int)AddressFamily.InterNetwork, TCP_TABLE_CLASS.TCP_TABLE_OWNER_PID_ALL);
 
 			IntPtr tcpTablePtr = Marshal.AllocHGlobal(buffSize);
 			try
 			{
-				uint ret = GetExtendedTcpTable(tcpTablePtr, ref buffSize, true, 2/*IPv4*/, TCP_TABLE_CLASS.TCP_TABLE_OWNER_PID_ALL);
+				uint ret = GetExtendedTcpTable(tcpTablePtr, ref buffSize, true, (int)AddressFamily.InterNetwork, TCP_TABLE_CLASS.TCP_TABLE_OWNER_PID_ALL);
 				// A nonzero return, for example when the table grew between the two calls, leaves
 				// table null, and the port is then reported free.
 				if (ret == 0)
